@@ -122,6 +122,7 @@ namespace DeploymentSounds.Tests
         /// <summary>The air source of each layer (the hull copies play the same clips).</summary>
         public IEnumerable<AudioSource> Sources => Root.GetComponentsInChildren<AudioSource>().Where(s => !s.gameObject.name.EndsWith("hull"));
         public AudioSource[] Sounding => Sources.Where(s => s.isPlaying && s.clip != null).ToArray();
+        public Transform[] Voices => Sounding.Select(s => s.transform.parent).Distinct().ToArray();
         public AudioSource Sound(string clip) => Sounding.FirstOrDefault(s => s.clip.name.EndsWith("/" + clip));
 
         /// <summary>Opens the window and runs a GUI pass; Gui.Lines shows it.</summary>

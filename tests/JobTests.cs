@@ -140,13 +140,13 @@ namespace DeploymentSounds.Tests
                 FlightGlobals.VesselsLoaded.Add(other);
                 ModuleWheelDeployment[] gears = { host.Gear(10f), host.Gear(150f), host.Gear(20f, other) };
                 host.Drive(0.5f, 0.3f, gears);
-                Assert.Equal(new[] { 10f }, host.Sounding.Select(s => s.transform.parent.position.z).Distinct());
+                Assert.Equal(new[] { 10f }, host.Voices.Select(voice => voice.position.z));
             }
             using (Host host = new Host(settings: "voices = 1"))
             {
                 ModuleWheelDeployment[] gears = { host.Gear(10f), host.Gear(20f) };
                 host.Drive(0.5f, 0.3f, gears);
-                Assert.Single(host.Sounding.Select(s => s.transform.parent).Distinct());
+                Assert.Single(host.Voices);
             }
         }
 
@@ -160,11 +160,11 @@ namespace DeploymentSounds.Tests
                 float outside = host.Sound("hydraulic-loop").volume;
                 CameraManager.Instance.currentCameraMode = CameraManager.CameraMode.IVA;
                 host.Drive(0.6f, 0.1f, gear);
-                Assert.Equal(0.43f * 0.75f, host.Sound("hydraulic-loop").volume / outside, 3);
+                Assert.Equal(0.43f * 0.75f, host.Sound("hydraulic-loop").volume / outside, 0.0001f);
                 CameraManager.Instance.currentCameraMode = CameraManager.CameraMode.Flight;
                 gear.part.staticPressureAtm = 0;
                 host.Drive(0.5f, 0.1f, gear);
-                Assert.Equal(1f - 0.79f * 0.8f, host.Sound("hydraulic-loop").volume / outside, 3);
+                Assert.Equal(1f - 0.79f * 0.8f, host.Sound("hydraulic-loop").volume / outside, 0.0001f);
                 host.Addon.Options.Vacuum = false;
                 host.Drive(0.4f, 0.1f, gear);
                 Assert.Equal(0f, host.Sound("hydraulic-loop").volume);
@@ -183,13 +183,14 @@ namespace DeploymentSounds.Tests
                 Assert.All(host.Sounding, source => Assert.True(source.isPaused));
                 GameEvents.onGameUnpause.Fire();
                 host.Drive(0.4f, 0.1f, gear, dying);
-                Assert.Equal(2, host.Sounding.Where(source => !source.isPaused).Select(source => source.transform.parent).Distinct().Count());
+                Assert.Equal(2, host.Voices.Length);
+                Assert.All(host.Sounding, source => Assert.False(source.isPaused));
 
                 GameEvents.onPartDie.Fire(dying.part);
+                host.Drive(0.2f, 0.2f, gear, dying);
+                Assert.Single(host.Voices);
                 host.Vessel.parts.Remove(dying.part);
                 Object.Destroy(dying.part.gameObject);
-                host.Run(Host.Step);
-                Assert.Single(host.Sounding.Select(source => source.transform.parent).Distinct());
 
                 TimeWarp.WarpMode = TimeWarp.Modes.HIGH;
                 TimeWarp.CurrentRateIndex = 2;
@@ -197,6 +198,7 @@ namespace DeploymentSounds.Tests
                 Assert.Empty(host.Sounding);
                 int started = host.Started.Count;
                 host.Drive(0f, 0.3f, gear);
+                host.Drive(1f, 0.3f, gear);
                 TimeWarp.CurrentRateIndex = 0;
                 host.Run(0.5f);
                 Assert.Equal(started, host.Started.Count);
