@@ -175,9 +175,7 @@ public static class HighLogic
 public sealed class KSPAddon : Attribute
 {
     public enum Startup { Instantly }
-    public readonly Startup startup;
-    public readonly bool once;
-    public KSPAddon(Startup startup, bool once) { this.startup = startup; this.once = once; }
+    public KSPAddon(Startup startup, bool once) { }
 }
 
 public sealed class EventVoid
@@ -228,7 +226,7 @@ public static class GameEvents
 }
 
 [Flags]
-public enum ControlTypes : ulong { None = 0, ALL_SHIP_CONTROLS = 0xFFFF }
+public enum ControlTypes : ulong { ALL_SHIP_CONTROLS = 0xFFFF }
 
 public static class InputLockManager
 {
@@ -240,7 +238,7 @@ public static class InputLockManager
 
 public sealed class CameraManager
 {
-    public enum CameraMode { Flight, Map, External, IVA, Internal }
+    public enum CameraMode { Flight, IVA, Internal }
     public static CameraManager Instance { get; set; }
     public CameraMode currentCameraMode;
     public static Camera GetCurrentCamera() => Camera.main;
@@ -375,7 +373,7 @@ namespace KSP.UI.Screens
     public sealed class ApplicationLauncher
     {
         [Flags]
-        public enum AppScenes { NEVER = 0, SPACECENTER = 1, FLIGHT = 2, MAPVIEW = 4, VAB = 8, SPH = 16, TRACKSTATION = 32 }
+        public enum AppScenes { SPACECENTER = 1, FLIGHT = 2, MAPVIEW = 4, VAB = 8, SPH = 16, TRACKSTATION = 32 }
 
         public static ApplicationLauncher Instance { get; private set; }
         public static bool Ready { get; private set; }
