@@ -19,8 +19,7 @@ internal static class Program
 {
     private const float Step = 0.02f;
     private static GameObject addons;
-    private static readonly Dictionary<AudioSource, List<float>> sounding = new Dictionary<AudioSource, List<float>>();
-    private static readonly Dictionary<AudioSource, string> clips = new Dictionary<AudioSource, string>();
+    private static readonly Dictionary<AudioSource, (string Clip, List<float> Volumes)> sounding = new Dictionary<AudioSource, (string Clip, List<float> Volumes)>();
 
     private static void Main(string[] args)
     {
@@ -135,15 +134,14 @@ internal static class Program
             bool playing = source != null && source.isPlaying && source.clip != null;
             if (playing && !sounding.ContainsKey(source))
             {
-                sounding[source] = new List<float>();
-                clips[source] = source.clip.name;
+                sounding[source] = (source.clip.name, new List<float>());
                 Console.WriteLine(Stamp() + "sound start " + source.clip.name + (source.loop ? " (loop)" : ""));
             }
-            if (playing) sounding[source].Add(source.volume);
-            else if (sounding.TryGetValue(source, out List<float> volumes))
+            if (playing) sounding[source].Volumes.Add(source.volume);
+            else if (sounding.TryGetValue(source, out (string Clip, List<float> Volumes) sound))
             {
                 sounding.Remove(source);
-                Console.WriteLine(Stamp() + "sound stop  " + clips[source] + ", last volumes " + string.Join(" > ", volumes.Skip(Math.Max(0, volumes.Count - 4)).Select(v => v.ToString("0.000"))));
+                Console.WriteLine(Stamp() + "sound stop  " + sound.Clip + ", last volumes " + string.Join(" > ", sound.Volumes.Skip(Math.Max(0, sound.Volumes.Count - 4)).Select(v => v.ToString("0.000"))));
             }
         }
     }

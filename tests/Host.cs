@@ -58,15 +58,22 @@ namespace DeploymentSounds.Tests
 
         public ApplicationLauncherButton Button => ApplicationLauncher.Instance.Buttons.Single();
 
+        /// <summary>A part on this host's vessel (or another), which the game then reports as modified.</summary>
         public Part Part(string name = "part", float distance = 10f, Vessel vessel = null)
+        {
+            Part part = NewPart(name, vessel ?? Vessel, distance);
+            GameEvents.onVesselWasModified.Fire(part.vessel);
+            return part;
+        }
+
+        public static Part NewPart(string name, Vessel vessel, float distance = 10f)
         {
             Part part = new GameObject(name).AddComponent<Part>();
             part.partInfo = new AvailablePart { name = name };
-            part.vessel = vessel ?? Vessel;
-            part.vessel.parts.Add(part);
+            part.vessel = vessel;
+            vessel.parts.Add(part);
             part.staticPressureAtm = 1.0;
             part.transform.position = new Vector3(0f, 0f, distance);
-            GameEvents.onVesselWasModified.Fire(part.vessel);
             return part;
         }
 

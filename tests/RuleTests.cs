@@ -22,14 +22,7 @@ namespace DeploymentSounds.Tests
     {
         private static string Node(string type, string body) => type + "\n{\n" + body + "\n}\n";
 
-        private static Part NewPart(string name = "part")
-        {
-            Part part = new GameObject(name).AddComponent<Part>();
-            part.partInfo = new AvailablePart { name = name };
-            part.vessel = new Vessel();
-            part.staticPressureAtm = 1.0;
-            return part;
-        }
+        private static Part NewPart(string name = "part", float distance = 10f) => Host.NewPart(name, new Vessel(), distance);
 
         [Fact]
         public void Values_ParseInvariantly_ClampNumbers_AndFallBack()
@@ -181,11 +174,7 @@ namespace DeploymentSounds.Tests
             Playback playback = new Playback(root.transform, catalog);
             Settings settings = new Settings { Voices = 2 };
             Mechanism[] mechanisms = new[] { 5f, 50f, 20f }.Select(distance =>
-            {
-                Part part = NewPart();
-                part.transform.position = new Vector3(0f, 0f, distance);
-                return new Mechanism(part.AddModule<ModuleWheelDeployment>(), "gear", catalog.Categories["LandingGear"], null, null);
-            }).ToArray();
+                new Mechanism(NewPart("gear", distance).AddModule<ModuleWheelDeployment>(), "gear", catalog.Categories["LandingGear"], null, null)).ToArray();
             string[] Voices() => root.GetComponentsInChildren<AudioSource>().Where(s => s.isPlaying && !s.gameObject.name.EndsWith("hull"))
                 .Select(s => s.transform.parent.position.z + " " + s.clip.name.Substring(s.clip.name.LastIndexOf('/') + 1)).OrderBy(v => v).ToArray();
 
