@@ -1,9 +1,9 @@
 /*
  * Does the game's part, and no more, on the stand-in of the engine and the game: loads GameData
- * from a game root folder (default: the current one), enters flight, creates each KSPAddon of
- * GameData's plug-ins, builds a small vessel in code and runs frames at a fixed step while it
- * moves parts and uses the toolbar button and the window. It prints the game log, each sound that
- * starts or stops, and the window as drawn.
+ * from a game root folder (default: the current one), loads GameData's plug-ins, enters flight,
+ * where each KSPAddon is created as its attribute asks, builds a small vessel in code and runs
+ * frames at a fixed step while it moves parts and uses the toolbar button and the window. It
+ * prints the game log, each sound that starts or stops, and the window as drawn.
  */
 using System;
 using System.Collections.Generic;
@@ -18,7 +18,7 @@ using UnityEngine;
 internal static class Program
 {
     private const float Step = 0.02f;
-    private static GameObject addons;
+    private static List<MonoBehaviour> addons = new List<MonoBehaviour>();
     private static readonly Dictionary<AudioSource, (string Clip, List<float> Volumes)> sounding = new Dictionary<AudioSource, (string Clip, List<float> Volumes)>();
 
     private static void Main(string[] args)
@@ -30,7 +30,12 @@ internal static class Program
         string settings = Path.Combine(root, "GameData", "DeploymentSounds", "PluginData", "Settings.cfg");
         Console.WriteLine("Game root " + root + "; Settings.cfg " + (File.Exists(settings) ? "found" : "not found"));
 
-        HighLogic.LoadedScene = GameScenes.FLIGHT;
+        // The game loads each plug-in under GameData in its loading scene, then enters flight; each
+        // KSPAddon class is created as its attribute asks.
+        foreach (string plugin in Directory.GetFiles(Path.Combine(root, "GameData"), "*.dll", SearchOption.AllDirectories))
+            Engine.LoadPlugin(Assembly.LoadFrom(plugin));
+        Run(Step);
+        addons = Engine.LoadScene(GameScenes.FLIGHT);
         Camera.main = new GameObject("camera").AddComponent<Camera>();
         CameraManager.Instance = new CameraManager();
         Vessel vessel = new Vessel();
@@ -52,12 +57,6 @@ internal static class Program
         FlightGlobals.ActiveVessel = vessel;
         FlightGlobals.ready = true;
 
-        // The game creates each KSPAddon class of the plug-ins under GameData.
-        addons = new GameObject("addons");
-        List<Component> created = new List<Component>();
-        foreach (string plugin in Directory.GetFiles(Path.Combine(root, "GameData"), "*.dll", SearchOption.AllDirectories))
-            foreach (Type type in Assembly.LoadFrom(plugin).GetTypes().Where(t => t.GetCustomAttribute<KSPAddon>() != null))
-                created.Add(addons.AddComponent(type));
         ApplicationLauncher.MakeReady();
         Run(0.5f);
 
@@ -103,7 +102,7 @@ internal static class Program
         Console.WriteLine("-- leaving the scene");
         Engine.LoadScene(GameScenes.MAINMENU);
         Report();
-        Console.WriteLine("Addons destroyed: " + created.All(addon => addon == null));
+        Console.WriteLine("Addons destroyed: " + addons.All(addon => addon == null));
         Console.WriteLine(File.Exists(settings) ? "Settings.cfg written:\n" + File.ReadAllText(settings) : "Settings.cfg not written");
     }
 
@@ -128,7 +127,7 @@ internal static class Program
     /// <summary>Each sound that starts or stops: the air source of each layer, its clip and volume.</summary>
     private static void Report()
     {
-        IEnumerable<AudioSource> sources = addons == null ? new AudioSource[0] : addons.GetComponentsInChildren<AudioSource>().Where(s => !s.gameObject.name.EndsWith("hull"));
+        IEnumerable<AudioSource> sources = addons.Where(addon => addon != null).SelectMany(addon => addon.gameObject.GetComponentsInChildren<AudioSource>()).Where(s => !s.gameObject.name.EndsWith("hull"));
         foreach (AudioSource source in sources.Concat(sounding.Keys.ToArray()).Distinct())
         {
             bool playing = source != null && source.isPlaying && source.clip != null;

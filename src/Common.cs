@@ -351,7 +351,7 @@ namespace DeploymentSounds
         }
     }
 
-    [KSPAddon(KSPAddon.Startup.Instantly, false)]
+    [KSPAddon(KSPAddon.Startup.EveryScene, false)]
     public sealed class DeploymentSoundsAddon : MonoBehaviour
     {
         private KSP.UI.Screens.ApplicationLauncherButton button;

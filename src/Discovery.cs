@@ -69,7 +69,8 @@ namespace DeploymentSounds
                     Rule rule = catalog.Match(part, module, index, clip, true);
                     if (rule?.Exclude == true || rule?.Category == null || !catalog.Categories.TryGetValue(rule.Category, out Category type))
                         continue;
-                    Add(result, bound, module, clip, type, rule, rule.Closed ?? 0, rule.Opened ?? 1, true);
+                    float closed = rule.Closed ?? 0;
+                    Add(result, bound, module, clip, type, rule, closed, rule.Opened ?? (closed > .5f ? 0f : 1f), true);
                 }
             }
             return result;

@@ -174,8 +174,10 @@ public static class HighLogic
 [AttributeUsage(AttributeTargets.Class)]
 public sealed class KSPAddon : Attribute
 {
-    public enum Startup { Instantly }
-    public KSPAddon(Startup startup, bool once) { }
+    public enum Startup { Instantly, EveryScene }
+    /// <summary>Instantly: created once, as the plug-in loads; EveryScene: with each scene load. once is not kept.</summary>
+    public readonly Startup startup;
+    public KSPAddon(Startup startup, bool once) { this.startup = startup; }
 }
 
 public sealed class EventVoid

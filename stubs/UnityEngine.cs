@@ -383,6 +383,7 @@ namespace StandIn
         internal static readonly List<GameObject> objects = new List<GameObject>();
         internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         private static readonly HashSet<MonoBehaviour> started = new HashSet<MonoBehaviour>();
+        private static readonly List<Type> addons = new List<Type>();
 
         /// <summary>Every line written through Debug, oldest first; a host may read and clear it.</summary>
         public static readonly List<string> Log = new List<string>();
@@ -414,12 +415,25 @@ namespace StandIn
             Gui.slides.Clear();
         }
 
-        /// <summary>Loads another scene: every object of the current one is destroyed.</summary>
-        public static void LoadScene(GameScenes scene)
+        /// <summary>Loads a plug-in: its KSPAddon classes marked Instantly are created now, the others with each scene load.</summary>
+        public static List<MonoBehaviour> LoadPlugin(System.Reflection.Assembly plugin)
+        {
+            Type[] types = plugin.GetTypes().Where(type => type.IsDefined(typeof(KSPAddon), false)).ToArray();
+            addons.AddRange(types);
+            return Create(types, KSPAddon.Startup.Instantly);
+        }
+
+        /// <summary>Loads another scene: every object of the current one is destroyed, and the scene's addons are created.</summary>
+        public static List<MonoBehaviour> LoadScene(GameScenes scene)
         {
             foreach (GameObject gameObject in objects.Where(o => o.transform.parent == null).ToArray()) Object.Destroy(gameObject);
             HighLogic.LoadedScene = scene;
+            return Create(addons, KSPAddon.Startup.EveryScene);
         }
+
+        private static List<MonoBehaviour> Create(IEnumerable<Type> types, KSPAddon.Startup startup) =>
+            types.Where(type => ((KSPAddon)type.GetCustomAttributes(typeof(KSPAddon), false)[0]).startup == startup)
+                .Select(type => (MonoBehaviour)new GameObject(type.Name).AddComponent(type)).ToList();
     }
 
     /// <summary>

@@ -13,8 +13,9 @@ using UnityEngine;
 namespace DeploymentSounds.Tests
 {
     /// <summary>
-    /// Does the game's part for one test: a scene with the shipped GameData (plus the test's own
-    /// cfg text), the addon created on a GameObject, the toolbar ready, and frames of 0.02 s.
+    /// Does the game's part for one test: the plug-in loaded once, then a scene with the shipped
+    /// GameData (plus the test's own cfg text), the addon created as its KSPAddon attribute asks,
+    /// the toolbar ready, and frames of 0.02 s.
     /// Every test starts from no Settings.cfg unless it gives one, and Dispose leaves the scene.
     /// </summary>
     internal sealed class Host : IDisposable
@@ -22,7 +23,7 @@ namespace DeploymentSounds.Tests
         public const float Step = 0.02f;
         public static readonly string Repo = FindRepo(AppContext.BaseDirectory);
         public static readonly string SettingsPath;
-        public readonly GameObject Root = new GameObject("addon");
+        public readonly GameObject Root;
         public readonly DeploymentSoundsAddon Addon;
         public readonly Vessel Vessel = new Vessel();
         /// <summary>Short clip names in the order their sounds started.</summary>
@@ -33,11 +34,13 @@ namespace DeploymentSounds.Tests
         {
             KSPUtil.ApplicationRootPath = Path.Combine(Path.GetTempPath(), "DeploymentSounds.Tests." + Environment.ProcessId);
             SettingsPath = Path.Combine(KSPUtil.ApplicationRootPath, "GameData", "DeploymentSounds", "PluginData", "Settings.cfg");
+            Engine.LoadPlugin(typeof(DeploymentSoundsAddon).Assembly);
         }
 
         public Host(string cfg = null, string settings = null, GameScenes scene = GameScenes.FLIGHT)
         {
-            HighLogic.LoadedScene = scene;
+            Addon = Engine.LoadScene(scene).OfType<DeploymentSoundsAddon>().Single();
+            Root = Addon.gameObject;
             GameDatabase.Load(Repo).AddConfig(cfg ?? "");
             Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath));
             File.Delete(SettingsPath);
@@ -51,7 +54,6 @@ namespace DeploymentSounds.Tests
             FlightGlobals.VesselsLoaded = new List<Vessel> { Vessel };
             FlightGlobals.ActiveVessel = Vessel;
             FlightGlobals.ready = true;
-            Addon = Root.AddComponent<DeploymentSoundsAddon>();
             ApplicationLauncher.MakeReady();
             Run(0.1f);
         }
