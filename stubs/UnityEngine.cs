@@ -416,11 +416,11 @@ namespace StandIn
         }
 
         /// <summary>Loads a plug-in: its KSPAddon classes marked Instantly are created now, the others with each scene load.</summary>
-        public static List<MonoBehaviour> LoadPlugin(System.Reflection.Assembly plugin)
+        public static void LoadPlugin(System.Reflection.Assembly plugin)
         {
             Type[] types = plugin.GetTypes().Where(type => type.IsDefined(typeof(KSPAddon), false)).ToArray();
             addons.AddRange(types);
-            return Create(types, KSPAddon.Startup.Instantly);
+            Create(types, KSPAddon.Startup.Instantly);
         }
 
         /// <summary>Loads another scene: every object of the current one is destroyed, and the scene's addons are created.</summary>
@@ -432,7 +432,7 @@ namespace StandIn
         }
 
         private static List<MonoBehaviour> Create(IEnumerable<Type> types, KSPAddon.Startup startup) =>
-            types.Where(type => ((KSPAddon)type.GetCustomAttributes(typeof(KSPAddon), false)[0]).startup == startup)
+            types.Where(type => System.Reflection.CustomAttributeExtensions.GetCustomAttribute<KSPAddon>(type).startup == startup)
                 .Select(type => (MonoBehaviour)new GameObject(type.Name).AddComponent(type)).ToList();
     }
 
