@@ -7,7 +7,6 @@
  * vessel switches and warp changes do not sound for positions already reached. Dispose removes
  * every handler the constructor adds.
  */
-using System;
 using System.Collections.Generic;
 
 namespace DeploymentSounds
@@ -204,7 +203,7 @@ namespace DeploymentSounds
             if (time < idleAt) return;
             // Idle polling is throttled: with IdleHz 4, idle mechanisms are checked every .25 time
             // units.
-            idleAt = time + 1 / (float)settings.IdleHz;
+            idleAt = time + 1 / settings.IdleHz;
             for (int index = idle.Count - 1; index >= 0; index--)
             {
                 Mechanism mechanism = idle[index];

@@ -4,7 +4,6 @@
  * caller-supplied sampling delegate.
  */
 using System;
-using UnityEngine;
 
 namespace DeploymentSounds
 {

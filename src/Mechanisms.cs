@@ -2,8 +2,6 @@
  * Declares the states a mechanism can report and the kinds of motion event; the defaults are
  * Closed and None.
  */
-using UnityEngine;
-
 namespace DeploymentSounds
 {
     internal enum MechanismState
