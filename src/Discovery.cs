@@ -175,9 +175,7 @@ namespace DeploymentSounds
                 retractState = retractAnimation == null ? null : retractAnimation[retractName];
                 if (retractAnimation == animation && retractName == clip)
                     retractState = null;
-                AnimationState secondary = retractState;
-                string deployName = clip;
-                sampler = () => ReadGroup(group, animation, state, retractAnimation, secondary, deployName, closed, opened);
+                sampler = () => ReadGroup(group, animation, state, retractAnimation, retractState, clip, closed, opened);
             }
             else if (!explicitClip && module is RetractableLadder ladder && state != null && rule?.Closed == null && rule?.Opened == null)
                 sampler = new LadderMotion(ladder, animation, state).Read;
