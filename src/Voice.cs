@@ -302,7 +302,7 @@ namespace DeploymentSounds
                 transient.Play(clip, false, pitch, now);
             }
 
-            float interior = 1f;
+            float airLevel = 1f;
             float vibration = 0f;
             if (Mechanism != null)
             {
@@ -326,11 +326,11 @@ namespace DeploymentSounds
                     : Mathf.Lerp(1f, Mathf.Sqrt(pressure), settings.Pressure);
                 // Inside the active vessel's cabin the level is scaled by 0.43 and the Interior
                 // setting; elsewhere by Exterior.
-                interior = pressureVolume
+                airLevel = pressureVolume
                     * (inside ? 0.43f : 1f)
                     * (inside ? settings.Interior : settings.Exterior);
                 // The exponent runs from 1.1 at Spatial 0 down to 0.35 at Spatial 1.
-                interior *= Mathf.Pow(proximity, 1.1f - 0.75f * settings.Spatial);
+                airLevel *= Mathf.Pow(proximity, 1.1f - 0.75f * settings.Spatial);
                 // Hull vibration plays only on the active vessel, and not at zero pressure unless
                 // vacuum mode is on.
                 vibration = localVessel && (settings.Vacuum || pressure > 0.00001f)
@@ -345,8 +345,8 @@ namespace DeploymentSounds
             float spatial = Preview ? 0f : settings.Spatial;
             // The transient layer fades over at most 0.065 s; Weight sums both layers' rendered
             // levels.
-            Weight = transient.Render(now, dt, Mathf.Min(settings.Fade, 0.065f), interior * output, vibration * output, spatial, settings.Distance)
-                + motor.Render(now, dt, settings.Fade, interior * output, vibration * output, spatial, settings.Distance);
+            Weight = transient.Render(now, dt, Mathf.Min(settings.Fade, 0.065f), airLevel * output, vibration * output, spatial, settings.Distance)
+                + motor.Render(now, dt, settings.Fade, airLevel * output, vibration * output, spatial, settings.Distance);
             // Once ending is done, with no queued end clip and both layers silent, the slot
             // returns to the pool.
             if (ending && pendingEnd == null && !transient.Active && !motor.Active) Reset();
